@@ -1928,8 +1928,8 @@ public class Ambiance : Script
 
     static string SoundFolder = Game.InstallFolder + "\\scripts\\Ambiance\\";
 	/// <summary>
-	/// CurrentTrack is static and starts at 0, so the first LoadRandomTrack only renews, without
-	/// loading files, if index 0 happens to be chosen.
+	/// CurrentTrack is static and starts at -1, no track, so the first LoadRandomTrack always
+	/// loads the files of its pick.
 	/// </summary>
-	static int CurrentTrack = 0;
+	static int CurrentTrack = -1;
 }

@@ -13,6 +13,15 @@ public class StartTests
 	}
 
 	[Fact]
+	public void StartLoadsTrackZeroWhenItIsTheFirstPick()
+	{
+		Install install = new Install(Install.Fast, Install.Track("Cruise", "Driving", 3));
+		string output = install.Run("amb_debug", "wait 1");
+		Assert.Contains("console: Finished loading audio files. (Cruise)", output);
+		Assert.Contains("screen: Track: 0: Cruise", output);
+	}
+
+	[Fact]
 	public void StartWithNoPlayableTrackAborts()
 	{
 		Install install = new Install(Install.Fast, "<track><displayname>Silent</displayname><path>Silent</path></track>");
