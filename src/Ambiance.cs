@@ -341,15 +341,6 @@ public class Ambiance : Script
 
         VacuumCh.Volume = MasterVolume * 0.5F;
 
-        Amb1TargetVolume = 0.0F;
-        Amb2TargetVolume = 0.0F;
-        Amb3TargetVolume = 0.0F;
-        Amb4TargetVolume = 0.0F;
-        Amb5TargetVolume = 0.0F;
-        Amb6TargetVolume = 0.0F;
-        Amb7TargetVolume = 0.0F;
-        Amb8TargetVolume = 0.0F;
-
         // This fires once, on the tick when Wanted ends, and replays the second file from
         // vacuum_os_12. It is skipped if a Wanted track was loaded but never became audible, and
         // skipped while the player is dead.
@@ -467,6 +458,16 @@ public class Ambiance : Script
                     RewindTracks();
                 }
             }
+
+            // The targets are reset on this thread, so the heard check above reads the last pass's.
+            Amb1TargetVolume = 0.0F;
+            Amb2TargetVolume = 0.0F;
+            Amb3TargetVolume = 0.0F;
+            Amb4TargetVolume = 0.0F;
+            Amb5TargetVolume = 0.0F;
+            Amb6TargetVolume = 0.0F;
+            Amb7TargetVolume = 0.0F;
+            Amb8TargetVolume = 0.0F;
 
             // Fight has no tracks of its own and borrows Wanted tracks, so it is mapped to Wanted
             // before comparing. Stage 0 leaves every target at 0, which fades all layers out.
