@@ -324,6 +324,7 @@ public class Ambiance : Script
         });
 
         Tick += new EventHandler(Ambiance_Tick);
+        PerFrameDrawing += new GraphicsEventHandler(Ambiance_Gfx);
         Interval = 5;
 
         // Playback devices and streams are released when the script's AppDomain unloads. The
@@ -541,6 +542,7 @@ public class Ambiance : Script
     {
         if (PopupCreationTime > DateTime.Now.Ticks - 50000000)
         {
+            e.Graphics.DrawText(PopupText, Screen.X * 0.05F, Screen.Y * 0.85F);
         }
     }
 

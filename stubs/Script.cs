@@ -135,5 +135,10 @@ namespace GTA
 	public class Graphics
 	{
 		public readonly List<string> Texts = new List<string>();
+
+		public void DrawText(string text, float x, float y)
+		{
+			Texts.Add(text);
+		}
 	}
 }
