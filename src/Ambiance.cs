@@ -1185,9 +1185,9 @@ public class Ambiance : Script
             }
             if (Amb1Ch.Volume > Amb1TargetReal)
             {
-                // The floor check tests the attack step while the subtraction uses the decay step.
-                // Any result below zero is clamped to 0.
-                if (Amb1Ch.Volume - TrackAttack < 0.0F)
+                // The floor check tests the decay step that is subtracted, so any result below zero
+                // is clamped to 0.
+                if (Amb1Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb1Ch.Volume = 0.0F;
                 }
@@ -1214,7 +1214,7 @@ public class Ambiance : Script
             }
             if (Amb2Ch.Volume > Amb2TargetReal)
             {
-                if (Amb2Ch.Volume - TrackAttack < 0.0F)
+                if (Amb2Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb2Ch.Volume = 0.0F;
                 }
@@ -1241,7 +1241,7 @@ public class Ambiance : Script
             }
             if (Amb3Ch.Volume > Amb3TargetReal)
             {
-                if (Amb3Ch.Volume - TrackAttack < 0.0F)
+                if (Amb3Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb3Ch.Volume = 0.0F;
                 }
@@ -1268,7 +1268,7 @@ public class Ambiance : Script
             }
             if (Amb4Ch.Volume > Amb4TargetReal)
             {
-                if (Amb4Ch.Volume - TrackAttack < 0.0F)
+                if (Amb4Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb4Ch.Volume = 0.0F;
                 }
@@ -1295,7 +1295,7 @@ public class Ambiance : Script
             }
             if (Amb5Ch.Volume > Amb5TargetReal)
             {
-                if (Amb5Ch.Volume - TrackAttack < 0.0F)
+                if (Amb5Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb5Ch.Volume = 0.0F;
                 }
@@ -1322,7 +1322,7 @@ public class Ambiance : Script
             }
             if (Amb6Ch.Volume > Amb6TargetReal)
             {
-                if (Amb6Ch.Volume - TrackAttack < 0.0F)
+                if (Amb6Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb6Ch.Volume = 0.0F;
                 }
@@ -1349,7 +1349,7 @@ public class Ambiance : Script
             }
             if (Amb7Ch.Volume > Amb7TargetReal)
             {
-                if (Amb7Ch.Volume - TrackAttack < 0.0F)
+                if (Amb7Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb7Ch.Volume = 0.0F;
                 }
@@ -1376,7 +1376,7 @@ public class Ambiance : Script
             }
             if (Amb8Ch.Volume > Amb8TargetReal)
             {
-                if (Amb8Ch.Volume - TrackAttack < 0.0F)
+                if (Amb8Ch.Volume - TrackDecay < 0.0F)
                 {
                     Amb8Ch.Volume = 0.0F;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using NAudio.Wave;
 using Xunit;
@@ -76,22 +77,26 @@ public class Install
 		}
 	}
 
+	// The samples that deviceN.wav recorded, both channels.
+	public List<float> Samples(int device)
+	{
+		List<float> samples = new List<float>();
+		using (WaveFileReader wav = new WaveFileReader(Path.Combine(Folder, "device" + device + ".wav")))
+		{
+			float[] frame;
+			while ((frame = wav.ReadNextSampleFrame()) != null)
+				samples.AddRange(frame);
+		}
+		return samples;
+	}
+
 	// The loudest sample of each 10 ms of deviceN.wav.
 	public List<float> Levels(int device)
 	{
+		List<float> samples = Samples(device);
 		List<float> levels = new List<float>();
-		using (WaveFileReader wav = new WaveFileReader(Path.Combine(Folder, "device" + device + ".wav")))
-		{
-			ISampleProvider samples = wav.ToSampleProvider();
-			float[] buffer = new float[wav.WaveFormat.SampleRate / 100 * wav.WaveFormat.Channels];
-			while (samples.Read(buffer, 0, buffer.Length) == buffer.Length)
-			{
-				float level = 0;
-				foreach (float sample in buffer)
-					level = Math.Max(level, Math.Abs(sample));
-				levels.Add(level);
-			}
-		}
+		for (int start = 0; start + 441 <= samples.Count; start += 441)
+			levels.Add(samples.GetRange(start, 441).Max(sample => Math.Abs(sample)));
 		return levels;
 	}
 }
