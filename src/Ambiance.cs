@@ -328,7 +328,7 @@ public class Ambiance : Script
         Interval = 5;
 
         // Playback devices and streams are released when the script's AppDomain unloads. The
-        // thread is aborted last, after the channels it reads are disposed.
+        // thread is aborted first, before the channels it reads are disposed.
         AppDomain.CurrentDomain.DomainUnload += new EventHandler(Ambiance_Cleanup);
 
         // The thread starts last because Ambiance_Thread reads Amb1Ch through Amb8Ch, which only
@@ -548,6 +548,13 @@ public class Ambiance : Script
 
     private void Ambiance_Cleanup(object sender, EventArgs e)
     {
+        try
+        {
+            AmbThread.Abort();
+            AmbThread.Join();
+        }
+        catch { }
+
         AmbOut.Stop();
         VacuumOut.Stop();
 
@@ -571,12 +578,6 @@ public class Ambiance : Script
         Amb7Ch.Dispose();
         Amb8Ch.Dispose();
         VacuumCh.Dispose();
-
-        try
-        {
-            AmbThread.Abort();
-        }
-        catch { }
     }
 
     private void SetVars()
