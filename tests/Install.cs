@@ -50,6 +50,12 @@ public class Install
 		return xml + "</play></track>";
 	}
 
+	// The debug overlay that each wait showed last, from its Track: line on.
+	public static string[] Overlays(string output)
+	{
+		return output.Split(new string[] { "screen: Track: " }, StringSplitOptions.None).Skip(1).ToArray();
+	}
+
 	public static string Data(string name)
 	{
 		return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
