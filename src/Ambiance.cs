@@ -260,6 +260,9 @@ public class Ambiance : Script
         MasterVolume = GetMusicVolumeSetting();
 
         AllTracks = GetTracks(SoundFolder + "AmbianceTracks.xml");
+        // Each of the eight layers needs a file of its own, so a track whose folder holds fewer
+        // than eight mp3 files is left out.
+        AllTracks.RemoveAll(track => !Directory.Exists(track.Folder) || Directory.GetFiles(track.Folder, "*.mp3", SearchOption.TopDirectoryOnly).Length < 8);
 
         // Files are sorted by name and the second one is taken, so the folder must hold at least
         // two mp3 files or the constructor throws.
@@ -1549,8 +1552,8 @@ public class Ambiance : Script
         ConsoleText = "Searching for audio files...";
 
         List<string> files = new List<string>();
-        // The layer order follows the file names. A folder with fewer than eight files leaves the
-        // later channels disposed or null, and they are still used right after this loop.
+        // The layer order follows the file names. The constructor kept only tracks whose folder
+        // holds at least eight files, so every channel gets a new file here.
         files = Directory.GetFiles(AllTracks.ElementAt(track).Folder, "*.mp3", SearchOption.TopDirectoryOnly).OrderBy(x => x).ToList();
         int id = 1;
 

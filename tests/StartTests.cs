@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 public class StartTests
@@ -24,7 +25,9 @@ public class StartTests
 	[Fact]
 	public void StartWithNoPlayableTrackAborts()
 	{
-		Install install = new Install(Install.Fast, "<track><displayname>Silent</displayname><path>Silent</path></track>");
+		Install install = new Install(Install.Fast, "<track><displayname>Silent</displayname><path>Silent</path></track>", Install.Track("Short", "Driving", 3));
+		// A folder with seven layers is no playable track.
+		File.Delete(Path.Combine(install.Folder, "scripts", "Ambiance", "Short", "layer8.mp3"));
 		string output = install.Run("wait 1");
 		Assert.Contains("No tracks set to play. Script aborted.", output);
 		Assert.Contains("host: the script aborted", output);
