@@ -101,6 +101,7 @@ public class Ambiance : Script
 	private string DisplayText = "";
 	private string ConsoleText = "";
 	private Random rand = new Random();
+	private object TrackLock = new object();
 	
 	public class LoopStream : WaveStream
     {
@@ -226,12 +227,14 @@ public class Ambiance : Script
 
         // Volume fades and track switching run on this thread roughly every 30 ms. It shares
         // fields with the 5 ms game tick without locking, and game calls are left to the tick.
-        // Text is passed to the tick through DisplayText and ConsoleText.
+        // Text is passed to the tick through DisplayText and ConsoleText. Each pass holds
+        // TrackLock, as amb_next and amb_prev do, so only one of them replaces the channels at a
+        // time.
         AmbThread = new Thread(() =>
         {
             while (true)
             {
-                Ambiance_Thread();
+                lock (TrackLock) { Ambiance_Thread(); }
                 Thread.Sleep(30);
             }
         });
@@ -318,12 +321,12 @@ public class Ambiance : Script
         {
             // Fight plays Wanted tracks, so skipping while in a fight cycles through the Wanted
             // list.
-            LoadNextTrack(PlayingEvent == PlayType.Fight ? PlayType.Wanted : PlayingEvent, Zone);
+            lock (TrackLock) { LoadNextTrack(PlayingEvent == PlayType.Fight ? PlayType.Wanted : PlayingEvent, Zone); }
         });
 
         BindConsoleCommand("amb_prev", ParameterCollection =>
         {
-            LoadPrevTrack(PlayingEvent == PlayType.Fight ? PlayType.Wanted : PlayingEvent, Zone);
+            lock (TrackLock) { LoadPrevTrack(PlayingEvent == PlayType.Fight ? PlayType.Wanted : PlayingEvent, Zone); }
         });
 
         Tick += new EventHandler(Ambiance_Tick);
