@@ -168,6 +168,17 @@ public class Ambiance : Script
             }
             return totalBytesRead;
         }
+
+        // The source reader is disposed with the loop, so its file is closed when a track is
+        // replaced.
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                sourceStream.Dispose();
+            }
+            base.Dispose(disposing);
+        }
     }
 	
 	public class CTrack
