@@ -1,18 +1,5 @@
-using System.Drawing;
-using System.Drawing.Text;
-using System.Media;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GTA;
-using GTA.Native;
-using NAudio;
-using NAudio.Wave;
-
-using Rectangle = System.Drawing.Rectangle;
-
-
-#pragma warning disable 0649, 0169, 0618
-
 
 /// <summary>
 /// Extension methods that read a vehicle's game memory through a non-public property of the
@@ -24,12 +11,12 @@ public static class MemoryReflection
 	{
 		// The property is non-public, so reflection is needed; a missing property yields 0, which
 		// the station check reports as 255.
-		PropertyInfo miPropertyGenInfo = typeof(Vehicle).GetProperty("MemoryAddress", BindingFlags.Instance | BindingFlags.NonPublic);
+		PropertyInfo memoryAddressProperty = typeof(Vehicle).GetProperty("MemoryAddress", BindingFlags.Instance | BindingFlags.NonPublic);
 
-		if (miPropertyGenInfo == null)
+		if (memoryAddressProperty == null)
 			return 0;
 				
-		return (int)miPropertyGenInfo.GetValue(vehicle, null);
+		return (int)memoryAddressProperty.GetValue(vehicle, null);
 	}
 
 	public static unsafe int RadioStation(this Vehicle vehicle)
