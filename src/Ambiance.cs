@@ -638,11 +638,9 @@ public class Ambiance : Script
     {
         if (Game.Version == GameVersion.v1070 || Game.Version == GameVersion.v1110)
         {
-            IntPtr a = new IntPtr(BaseAddress);
-            int* b = (int*)(void*)(a + VolumeOffset);
+            IntPtr settings = new IntPtr(BaseAddress) + VolumeOffset;
             // The volume integer sits 92 bytes past the base of the settings block.
-            int* c = (int*)((IntPtr)b + 92);
-            return *c * 0.03F;
+            return *(int*)(settings + 92) * 0.03F;
         }
         else
             return MasterVolume;
