@@ -949,7 +949,7 @@ public class Ambiance : Script
     /// </summary>
     public int GetCurrentStage()
     {
-        int Scenario = 0;
+        int NewStage = 0;
 
         if (PlayingEvent == PlayType.Wanted)
         {
@@ -957,34 +957,34 @@ public class Ambiance : Script
             {
                 if (WantedLevel < 3)
                 {
-                    Scenario = 1;
+                    NewStage = 1;
                 }
                 else
                 {
-                    Scenario = 3;
+                    NewStage = 3;
                 }
             }
             else
             {
                 if (WantedLevel < 3)
                 {
-                    Scenario = 2;
+                    NewStage = 2;
                 }
                 else
                 {
                     if (WantedLevel < 4)
                     {
-                        Scenario = 4;
+                        NewStage = 4;
                     }
                     else
                     {
                         if (WantedLevel < 5)
                         {
-                            Scenario = 5;
+                            NewStage = 5;
                         }
                         else
                         {
-                            Scenario = 6;
+                            NewStage = 6;
                         }
                     }
                 }
@@ -995,17 +995,17 @@ public class Ambiance : Script
         {
             if (CarInAir)
             {
-                Scenario = 3;
+                NewStage = 3;
             }
             else
             {
                 if (DrivingFast)
                 {
-                    Scenario = 2;
+                    NewStage = 2;
                 }
                 else
                 {
-                    Scenario = 1;
+                    NewStage = 1;
                 }
             }
         }
@@ -1014,11 +1014,11 @@ public class Ambiance : Script
         {
             if (BoatingFast)
             {
-                Scenario = 2;
+                NewStage = 2;
             }
             else
             {
-                Scenario = 1;
+                NewStage = 1;
             }
         }
 
@@ -1029,7 +1029,7 @@ public class Ambiance : Script
         {
             if (Stage != 1 && Stage != 2)
             {
-                Scenario = 1;
+                NewStage = 1;
                 TimeFlightStageChanged = DateTime.Now.Ticks;
             }
             else
@@ -1038,12 +1038,12 @@ public class Ambiance : Script
                 {
                     if (TimeFlightStageChanged + 600000000L < DateTime.Now.Ticks)
                     {
-                        Scenario = 2;
+                        NewStage = 2;
                         TimeFlightStageChanged = DateTime.Now.Ticks;
                     }
                     else
                     {
-                        Scenario = 1;
+                        NewStage = 1;
                     }
                 }
 
@@ -1051,12 +1051,12 @@ public class Ambiance : Script
                 {
                     if (TimeFlightStageChanged + 1200000000L < DateTime.Now.Ticks)
                     {
-                        Scenario = 1;
+                        NewStage = 1;
                         TimeFlightStageChanged = DateTime.Now.Ticks;
                     }
                     else
                     {
-                        Scenario = 2;
+                        NewStage = 2;
                     }
                 }
             }
@@ -1066,22 +1066,22 @@ public class Ambiance : Script
         {
             if (!SpottedByEnemy)
             {
-                Scenario = 1;
+                NewStage = 1;
             }
             else
             {
                 if (!EnemyIsArmed)
                 {
-                    Scenario = 2;
+                    NewStage = 2;
                 }
                 else
                 {
-                    Scenario = 3;
+                    NewStage = 3;
                 }
             }
         }
 
-        return Scenario;
+        return NewStage;
     }
 
     public bool HasCharSpottedChar(Ped ped1, Ped ped2)
