@@ -250,7 +250,7 @@ public class Ambiance : Script
             }
         });
 
-        BindConsoleCommand("amb_debug", ConsoleCommandDelegate =>
+        BindConsoleCommand("amb_debug", ParameterCollection =>
         {
             Debug = !Debug;
         });
