@@ -1170,11 +1170,11 @@ public class Ambiance : Script
         }
     }
 
-    public bool isPedEnemy(Ped iped)
+    public bool isPedEnemy(Ped ped)
     {
         // A ped counts as an enemy only while in combat, not fleeing, not responding to events 25
         // or 26, and not in the player's group.
-        return Function.Call<bool>("IS_PED_IN_COMBAT", iped) && !Function.Call<bool>("IS_PED_FLEEING", iped) && !Function.Call<bool>("IS_CHAR_RESPONDING_TO_EVENT", iped, 25) && !Function.Call<bool>("IS_CHAR_RESPONDING_TO_EVENT", iped, 26) && !Game.LocalPlayer.Group.isMember(iped);
+        return Function.Call<bool>("IS_PED_IN_COMBAT", ped) && !Function.Call<bool>("IS_PED_FLEEING", ped) && !Function.Call<bool>("IS_CHAR_RESPONDING_TO_EVENT", ped, 25) && !Function.Call<bool>("IS_CHAR_RESPONDING_TO_EVENT", ped, 26) && !Game.LocalPlayer.Group.isMember(ped);
     }
 
     /// <summary>
