@@ -1563,13 +1563,12 @@ public class Ambiance : Script
 
         ConsoleText = "Searching for audio files...";
 
-        List<string> files = new List<string>();
         // The layer order follows the file names. The constructor kept only tracks whose folder
         // holds at least eight files, so every channel gets a new file here.
-        files = Directory.GetFiles(AllTracks.ElementAt(track).Folder, "*.mp3", SearchOption.TopDirectoryOnly).OrderBy(x => x).ToList();
+        List<string> files = Directory.GetFiles(AllTracks.ElementAt(track).Folder, "*.mp3", SearchOption.TopDirectoryOnly).OrderBy(x => x).ToList();
         int id = 1;
 
-        ConsoleText = "Loading " + Path.GetFileName(Path.GetDirectoryName(AllTracks.ElementAt(track).Folder)).ToString() + "...";
+        ConsoleText = "Loading " + Path.GetFileName(Path.GetDirectoryName(AllTracks.ElementAt(track).Folder)) + "...";
 
         foreach (string file in files)
         {
@@ -1577,50 +1576,42 @@ public class Ambiance : Script
             {
                 case 1:
                     ConsoleText = "Loading Amb1 (" + file + ")...";
-                    Mp3FileReader reader = new Mp3FileReader(file);
-                    Amb1 = new LoopStream(reader);
+                    Amb1 = new LoopStream(new Mp3FileReader(file));
                     Amb1Ch = new WaveChannel32(Amb1);
                     break;
                 case 2:
                     ConsoleText = "Loading Amb2 (" + file + ")...";
-                    Mp3FileReader reader2 = new Mp3FileReader(file);
-                    Amb2 = new LoopStream(reader2);
+                    Amb2 = new LoopStream(new Mp3FileReader(file));
                     Amb2Ch = new WaveChannel32(Amb2);
                     break;
                 case 3:
                     ConsoleText = "Loading Amb3 (" + file + ")...";
-                    Mp3FileReader reader3 = new Mp3FileReader(file);
-                    Amb3 = new LoopStream(reader3);
+                    Amb3 = new LoopStream(new Mp3FileReader(file));
                     Amb3Ch = new WaveChannel32(Amb3);
                     break;
                 case 4:
                     ConsoleText = "Loading Amb4 (" + file + ")...";
-                    Mp3FileReader reader4 = new Mp3FileReader(file);
-                    Amb4 = new LoopStream(reader4);
+                    Amb4 = new LoopStream(new Mp3FileReader(file));
                     Amb4Ch = new WaveChannel32(Amb4);
                     break;
                 case 5:
                     ConsoleText = "Loading Amb5 (" + file + ")...";
-                    Mp3FileReader reader5 = new Mp3FileReader(file);
-                    Amb5 = new LoopStream(reader5);
+                    Amb5 = new LoopStream(new Mp3FileReader(file));
                     Amb5Ch = new WaveChannel32(Amb5);
                     break;
                 case 6:
                     ConsoleText = "Loading Amb6 (" + file + ")...";
-                    Mp3FileReader reader6 = new Mp3FileReader(file);
-                    Amb6 = new LoopStream(reader6);
+                    Amb6 = new LoopStream(new Mp3FileReader(file));
                     Amb6Ch = new WaveChannel32(Amb6);
                     break;
                 case 7:
                     ConsoleText = "Loading Amb7 (" + file + ")...";
-                    Mp3FileReader reader7 = new Mp3FileReader(file);
-                    Amb7 = new LoopStream(reader7);
+                    Amb7 = new LoopStream(new Mp3FileReader(file));
                     Amb7Ch = new WaveChannel32(Amb7);
                     break;
                 case 8:
                     ConsoleText = "Loading Amb8 (" + file + ")...";
-                    Mp3FileReader reader8 = new Mp3FileReader(file);
-                    Amb8 = new LoopStream(reader8);
+                    Amb8 = new LoopStream(new Mp3FileReader(file));
                     Amb8Ch = new WaveChannel32(Amb8);
                     break;
             }
@@ -1642,7 +1633,7 @@ public class Ambiance : Script
         Amb8Ch.Volume = 0.0F;
         muxer = new MixingWaveProvider32(new IWaveProvider[] { Amb1Ch, Amb2Ch, Amb3Ch, Amb4Ch, Amb5Ch, Amb6Ch, Amb7Ch, Amb8Ch });
         
-        ConsoleText = "Finished loading audio files. (" + Path.GetFileName(Path.GetDirectoryName(AllTracks.ElementAt(track).Folder)).ToString() + ")";
+        ConsoleText = "Finished loading audio files. (" + Path.GetFileName(Path.GetDirectoryName(AllTracks.ElementAt(track).Folder)) + ")";
 
         // CurrentTrack must be set before playback starts, so the thread's lookups see the new
         // track.
